@@ -169,15 +169,13 @@ namespace Example02_Transform
             var canvasFilePath = "frame.png";
             foreach (var time in times)
             {
-                var t = time; // 時刻
-
                 // Seeking each clock to the same offset from its begin time puts all five
                 // transforms in step for this frame, whatever state Start or Stop left them in.
-                _clockRot.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
-                _clockScX.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
-                _clockScY.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
-                _clockTrX.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
-                _clockTrY.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(t), TimeSeekOrigin.BeginTime);
+                _clockRot.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(time), TimeSeekOrigin.BeginTime);
+                _clockScX.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(time), TimeSeekOrigin.BeginTime);
+                _clockScY.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(time), TimeSeekOrigin.BeginTime);
+                _clockTrX.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(time), TimeSeekOrigin.BeginTime);
+                _clockTrY.Controller.SeekAlignedToLastTick(TimeSpan.FromSeconds(time), TimeSeekOrigin.BeginTime);
 
                 // Forces layout to pick up the seeked values before the canvas is captured.
                 cvs1.UpdateLayout(); // renderが不完全な場合があるため
